@@ -36,7 +36,7 @@ public class CAN
 
     [DllImport("isCANdrv.dll")]
     public static extern byte isCAN_SetupDevice(byte DeviceNr, Byte setupcmd,
-        ushort property, object pData);
+        ushort property, [MarshalAs(UnmanagedType.AsAny)] object pData);
 
     [DllImport("isCANdrv.dll")]
     public static extern byte isCAN_GetDriverConfiguration(byte DeviceNr,
@@ -44,7 +44,7 @@ public class CAN
     
     [DllImport("isCANdrv.dll")]
     public static extern byte isCAN_SetDriverConfiguration(byte DeviceNr,
-        DeviceInfo_type pInfo, object pData);
+        DeviceInfo_type pInfo, [MarshalAs(UnmanagedType.AsAny)] object pData);
 
     [DllImport("isCANdrv.dll", CallingConvention = CallingConvention.Cdecl)]
     public static extern byte isCAN_AttachedDevices(byte flag,
@@ -59,7 +59,7 @@ public class CAN
     [DllImport("isCANdrv.dll", CallingConvention = CallingConvention.Cdecl)]
     public static extern byte isCAN_StartMessageHandler(byte DeviceNr,
         pMessageHandler CallbackFunc,
-        [In, Out] object pContext);
+        [In, Out] IntPtr pContext);
 
 
 
@@ -141,19 +141,19 @@ public class CAN
 
 
     /* data type definitions */
-    [StructLayout(LayoutKind.Explicit, Pack = 4, Size = 12)]
+    [StructLayout(LayoutKind.Sequential, Pack = 4, Size = 12)]
     public class CAN_Message_type
     {
-        [FieldOffset(0), MarshalAs(UnmanagedType.U2)]
+        [MarshalAs(UnmanagedType.U2)]
         public ushort MessageID;
 
-        [FieldOffset(2), MarshalAs(UnmanagedType.I1)]
+        [MarshalAs(UnmanagedType.I1)]
         public bool RemoteReq;
 
-        [FieldOffset(3), MarshalAs(UnmanagedType.U1)]
+        [MarshalAs(UnmanagedType.U1)]
         public byte DataLen;
 
-        [FieldOffset(4), MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
         public Byte[] Data;
     };
 
@@ -180,5 +180,5 @@ public class CAN
 
     [MarkerForInjection]
     public delegate void pMessageHandler([MarshalAs(UnmanagedType.U1)] Byte DeviceNr,
-      object pContext);
+      IntPtr pContext);
 };
