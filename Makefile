@@ -11,4 +11,8 @@ test: bin/CAN.dll
 	$(CS) -target:library -pkg:nunit -r:bin/CAN.dll -out:bin/CANTests.dll tests/CANTests.cs
 	nunit-console -nologo -noresult bin/CANTests.dll
 
-.PHONY: test
+example: bin/CAN.dll
+	$(CS) -r:bin/CAN.dll -out:bin/Example.exe example/Example.cs
+	mono bin/Example.exe
+
+.PHONY: test example
