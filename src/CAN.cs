@@ -166,7 +166,7 @@ public class CAN
         [FieldOffset(1), MarshalAs(UnmanagedType.U2)]
         public ushort DeviceID;
 
-        [FieldOffset(3), MarshalAs(UnmanagedType.Bool)]
+        [FieldOffset(3), MarshalAs(UnmanagedType.U1)]
         public bool bAttached;
 
         [FieldOffset(4), MarshalAs(UnmanagedType.Bool)]
