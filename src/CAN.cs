@@ -175,10 +175,7 @@ public class CAN
     };
 
 
-    [AttributeUsage(AttributeTargets.Delegate)]
-    class MarkerForInjectionAttribute : Attribute { }
-
-    [MarkerForInjection]
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void pMessageHandler([MarshalAs(UnmanagedType.U1)] Byte DeviceNr,
       IntPtr pContext);
 };
