@@ -78,7 +78,7 @@ public class CAN
     public static readonly Byte CAN_BAUD_500 = 7;
     public static readonly Byte CAN_BAUD_800 = 8;
     public static readonly Byte CAN_BAUD_1000 = 9;
-    public static readonly Byte MAX_BAUD = 9;
+    public static readonly Byte MAX_BAUD = CAN_BAUD_1000;
 
     public static readonly Byte CAN_NO_ERROR = 0;
     public static readonly Byte CAN_OPEN_ERROR = 1;
